@@ -1,0 +1,15 @@
+using Doslovno.Core.Recognition;
+using Doslovno.Ocr.Imaging;
+using Tesseract;
+
+namespace Doslovno.Ocr.Engines;
+
+/// <summary>
+/// Page-layout modes for the Tesseract engine.
+/// </summary>
+public enum TesseractLayoutMode
+{
+    Auto,
+    SingleBlock,
+    SingleLine
+}

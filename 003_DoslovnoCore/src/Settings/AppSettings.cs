@@ -1,0 +1,85 @@
+namespace Doslovno.Core.Settings;
+
+/// <summary>
+/// A single hotkey slot. <paramref name="Modifiers"/> and <paramref name="Key"/>
+/// are display-ready strings (e.g. "Ctrl+Shift" + "T") rather than a packed
+/// Win32 modifier bitmask, which keeps this record free of platform-specific
+/// VK codes and leaves parsing to the UI layer (doc/plan-mvp.md §UC2).
+/// </summary>
+public readonly record struct HotkeyBinding(string Modifiers, string Key, bool Enabled = true)
+{
+    /// <summary>An unassigned binding — e.g. <see cref="HotkeySettings.CaptureFullScreen"/> by default.</summary>
+    public static readonly HotkeyBinding None = new(Modifiers: string.Empty, Key: string.Empty, Enabled: false);
+
+    /// <summary>
+    /// Only Key decides emptiness; a binding with modifiers but a blank key still displays as "—".
+    /// </summary>
+    public bool IsEmpty => string.IsNullOrWhiteSpace(Key);
+
+    /// <summary>
+    /// Modifiers and key are joined with a bare '+', e.g. "Ctrl+Shift" and "T" give "Ctrl+Shift+T".
+    /// </summary>
+    public override string ToString() => IsEmpty ? "—" : string.IsNullOrEmpty(Modifiers) ? Key : $"{Modifiers}+{Key}";
+
+    /// <summary>
+    /// Every '+' gets spaces around it, including ones inside Modifiers: "Ctrl+Shift+T" becomes
+    /// "Ctrl + Shift + T".
+    /// </summary>
+    public string ToDisplayString() => IsEmpty ? "—" : ToString().Replace("+", " + ");
+}
+
+public sealed record GeneralSettings
+{
+    public bool RunAtStartup { get; init; }
+
+    /// <summary><c>true</c> = the window's X button minimizes to tray instead of exiting the app.</summary>
+    public bool MinimizeToTrayOnClose { get; init; } = true;
+
+    /// <summary>
+    /// The interface language defaults to Bulgarian rather than to the system locale.
+    /// </summary>
+    public InterfaceLanguage Language { get; init; } = InterfaceLanguage.Bulgarian;
+
+    public AppTheme Theme { get; init; } = AppTheme.FollowSystem;
+
+    /// <summary>First-run 2-screen welcome tour already shown (or deliberately skipped) — never shown again.</summary>
+    public bool OnboardingDone { get; init; }
+}
+
+public sealed record HotkeySettings
+{
+    /// <summary>
+    /// CaptureRegion, RepeatLastRegion and ToggleCaptureExclusion share "Ctrl+Shift" and differ
+    /// only in key, so the defaults do not collide.
+    /// </summary>
+    public HotkeyBinding CaptureRegion { get; init; } = new("Ctrl+Shift", "T");
+
+    public HotkeyBinding RepeatLastRegion { get; init; } = new("Ctrl+Shift", "R");
+
+    /// <summary>Unassigned by default — a brand-new install can't have a colliding binding yet.</summary>
+    public HotkeyBinding CaptureFullScreen { get; init; } = HotkeyBinding.None;
+
+    public HotkeyBinding CaptureWindowUnderCursor { get; init; } = HotkeyBinding.None;
+
+    public HotkeyBinding OpenHistory { get; init; } = HotkeyBinding.None;
+
+    public HotkeyBinding TogglePrivateMode { get; init; } = HotkeyBinding.None;
+
+    public HotkeyBinding ToggleCaptureExclusion { get; init; } = new("Ctrl+Shift", "C");
+
+    /// <summary>
+    /// Enumerates every editable slot with its current binding, e.g. for
+    /// uniqueness validation in the settings UI (doc/plan-mvp.md §UC2).
+    /// A new list is built on each call.
+    /// </summary>
+    public IReadOnlyList<(string Name, HotkeyBinding Binding)> All =>
+    [
+        (nameof(CaptureRegion), CaptureRegion),
+        (nameof(RepeatLastRegion), RepeatLastRegion),
+        (nameof(CaptureFullScreen), CaptureFullScreen),
+        (nameof(CaptureWindowUnderCursor), CaptureWindowUnderCursor),
+        (nameof(OpenHistory), OpenHistory),
+        (nameof(TogglePrivateMode), TogglePrivateMode),
+        (nameof(ToggleCaptureExclusion), ToggleCaptureExclusion),
+    ];
+}
