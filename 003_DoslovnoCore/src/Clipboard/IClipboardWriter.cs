@@ -1,5 +1,15 @@
 namespace Doslovno.Core.Clipboard;
 
+/// <summary>Исполнитель записи в буфер обмена: ядро решает, что писать, а он — как.</summary>
+public interface IClipboardWriter
+{
+   void WriteText(string text);
+
+   void WriteImage(ClipboardImage image);
+
+   void WriteTextAndImage(string text, ClipboardImage image);
+}
+
 /// <summary>
 /// Картинка для буфера — готовые байты PNG и её размер в пикселах.
 /// </summary>
@@ -38,7 +48,7 @@ public sealed record ClipboardImage(byte[] PngBytes, int PixelWidth, int PixelHe
 /// (<see cref="IClipboardWriter"/>) стоит за интерфейсом, чтобы ядро собирало решение
 /// «что именно записать» и не зависело от WPF.
 /// </remarks>
-public sealed record ClipboardWriteRequest(ClipboardPayloadKind Kind, string Text, ClipboardImage? Image)
+public sealed record ClipboardWriteRequest(ClipboardPayloadKind Kind, string Text, ClipboardImage? Image = null)
 {
    /// <summary>Заглушка: писать нечего — и писатель ничего не трогает.</summary>
    public static readonly ClipboardWriteRequest Nothing = new(

@@ -164,9 +164,8 @@ public static class ToastFactory
     }
 
     private static string MakeSnippet(string text)
-        => new HistoryEntry(0, text, SourceApp: null, CapturedAt: default, Bounds: PixelRect.Empty,
-                TimeToClipboardMs: 0, Language: TextLanguage.Unknown,
-                DisplayedText: string.Empty, Edited: false)
+        => new HistoryEntry(0, text, ThumbnailPath: null, CapturedAt: default, Region: PixelRect.Empty,
+                MonitorIndex: -1, Language: TextLanguage.Unknown, EngineName: string.Empty)
             .Snippet(SnippetMaxLength);
 
     private static int CountWords(string text)

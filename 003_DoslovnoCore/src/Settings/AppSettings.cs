@@ -1,5 +1,51 @@
 namespace Doslovno.Core.Settings;
 
+using Doslovno.Core.Text;
+
+/// <summary>Все настройки приложения; хранятся в config.json.</summary>
+public sealed record AppSettings
+{
+    public GeneralSettings General { get; init; } = new();
+
+    public HotkeySettings Hotkeys { get; init; } = new();
+
+    public RecognitionSettings Recognition { get; init; } = new();
+
+    public CopySettings Copy { get; init; } = new();
+
+    public HistorySettings History { get; init; } = new();
+}
+
+public enum AppTheme
+{
+    Dark,
+    Light,
+    System,
+}
+
+public enum InterfaceLanguage
+{
+    Russian,
+    English,
+    Bulgarian,
+}
+
+/// <summary>Что делать с результатом распознавания.</summary>
+public enum PostRecognitionAction
+{
+    Copy,
+    ShowResultWindow,
+    Ask,
+}
+
+/// <summary>Что класть в буфер после распознавания.</summary>
+public enum ClipboardPayload
+{
+    Text,
+    Image,
+    TextAndImage,
+}
+
 /// <summary>
 /// A single hotkey slot. <paramref name="Modifiers"/> and <paramref name="Key"/>
 /// are display-ready strings (e.g. "Ctrl+Shift" + "T") rather than a packed
@@ -40,7 +86,7 @@ public sealed record GeneralSettings
     /// </summary>
     public InterfaceLanguage Language { get; init; } = InterfaceLanguage.Bulgarian;
 
-    public AppTheme Theme { get; init; } = AppTheme.FollowSystem;
+    public AppTheme Theme { get; init; } = AppTheme.System;
 
     /// <summary>First-run 2-screen welcome tour already shown (or deliberately skipped) — never shown again.</summary>
     public bool OnboardingDone { get; init; }
@@ -72,7 +118,7 @@ public sealed record HotkeySettings
     /// uniqueness validation in the settings UI (doc/plan-mvp.md §UC2).
     /// A new list is built on each call.
     /// </summary>
-    public IReadOnlyList<(string Name, HotkeyBinding Binding)> All =>
+    public IReadOnlyList<(string AssignedTo, HotkeyBinding Binding)> All =>
     [
         (nameof(CaptureRegion), CaptureRegion),
         (nameof(RepeatLastRegion), RepeatLastRegion),
@@ -82,4 +128,44 @@ public sealed record HotkeySettings
         (nameof(TogglePrivateMode), TogglePrivateMode),
         (nameof(ToggleCaptureExclusion), ToggleCaptureExclusion),
     ];
+}
+
+/// <summary>Параметры распознавания; по умолчанию всё включено.</summary>
+public sealed record RecognitionSettings
+{
+    public bool Russian { get; init; } = true;
+
+    public bool English { get; init; } = true;
+
+    public bool EnhanceSmallText { get; init; } = true;
+
+    public bool AutoInvertDarkThemes { get; init; } = true;
+
+    public bool DetectBarcodes { get; init; } = true;
+}
+
+public sealed record CopySettings
+{
+    public PostRecognitionAction AfterRecognition { get; init; } = PostRecognitionAction.Copy;
+
+    public ClipboardPayload Payload { get; init; } = ClipboardPayload.Text;
+
+    public TextLayoutMode DefaultTextMode { get; init; } = TextLayoutMode.AsOnScreen;
+
+    public bool PlaySound { get; init; }
+
+    public bool ShowToast { get; init; } = true;
+}
+
+public sealed record HistorySettings
+{
+    public bool Enabled { get; init; } = true;
+
+    /// <summary>Сколько записей хранить; 0 и меньше — без лимита.</summary>
+    public int Limit { get; init; } = 1000;
+
+    /// <summary>Через сколько дней удалять незакреплённые записи; 0 и меньше — никогда.</summary>
+    public int AutoCleanupDays { get; init; }
+
+    public bool PrivateModeByDefault { get; init; }
 }
