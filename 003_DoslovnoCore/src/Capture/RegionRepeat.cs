@@ -8,7 +8,7 @@ namespace Doslovno.Core.Capture;
 public sealed record RegionRepeat(
    RepeatStatus Status,
    PixelRect Rect,
-   CaptureRegion Source,
+   CaptureRegion? Source,
    bool Rescaled,
    bool Clipped,
    string Reason)
@@ -19,8 +19,8 @@ public sealed record RegionRepeat(
    /// <summary>Область на ТЕКУЩЕМ мониторе — уже с подгонкой.</summary>
    public PixelRect Rect { get; init; } = Rect;
 
-   /// <summary>Исходная область и её монитор.</summary>
-   public CaptureRegion Source { get; init; } = Source;
+   /// <summary>Исходная область и её монитор; null — области ещё нет.</summary>
+   public CaptureRegion? Source { get; init; } = Source;
 
    /// <summary>Размер пересчитали — монитор другого масштаба.</summary>
    public bool Rescaled { get; init; } = Rescaled;
