@@ -23,7 +23,7 @@ namespace Doslovno.Ocr.Engines;
 /// default) and <i>only</i> from there.
 /// </para>
 /// </remarks>
-public sealed class TesseractRecognizer : ITextRecognizer
+public sealed class TesseractRecognizer : ITextRecognizer, IDisposable
 {
     /// <summary>Folder inside the application directory (and in the source tree) holding the models.</summary>
     public const string TessdataFolderName = "tessdata";
