@@ -2,11 +2,13 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using H.NotifyIcon;
+using Microsoft.Win32;
 using Doslovno.App.Capture;
 using Doslovno.App.Notifications;
 using Doslovno.App.Startup;
 using Doslovno.App.ViewModels;
 using Doslovno.App.Windows;
+using Doslovno.Core.Clipboard;
 using Doslovno.Core.Diagnostics;
 using Doslovno.Core.Geometry;
 using Doslovno.Core.History;
@@ -32,6 +34,8 @@ public sealed class AppServices : IDisposable
     private readonly SqliteHistoryRepository _historyRepository;
     private readonly SingleInstanceGuard _instanceGuard;
     private readonly ThemeService _theme;
+    private const string RunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
+    private const string RunValueName = "Doslovno";
     private TaskbarIcon? _tray;
     private PipelineOutcome? _lastOutcome;
 
@@ -189,6 +193,7 @@ public sealed class AppServices : IDisposable
 
             case HotkeyAction.OpenHistory:
                 _logger.Info("Хоткей «История» нажат.");
+                OpenHistory();
                 break;
         }
     }
@@ -200,7 +205,7 @@ public sealed class AppServices : IDisposable
         var settings = CurrentSettings;
 
         // Пустой результат всегда сопровождается тостом, даже если тосты выключены.
-        if (!outcome.Recognition.IsEmpty && settings.Copy.AfterRecognition == PostRecognitionAction.OpenResultWindow)
+        if (!outcome.Recognition.IsEmpty && settings.Copy.AfterRecognition == PostRecognitionAction.ShowResultWindow)
         {
             OpenResult(outcome);
             return;
@@ -229,18 +234,29 @@ public sealed class AppServices : IDisposable
     {
         switch (id)
         {
-            case ToastActionId.RetryClipboard
+            case ToastActionId.Retry
                 when _lastOutcome is not null && Pipeline.RetryClipboard(_lastOutcome).Succeeded:
                 ShowToast(ToastFactory.Copied(_lastOutcome.ProcessedText, CurrentSettings));
                 break;
-            case ToastActionId.RecaptureRegion:
+            case ToastActionId.SelectAgain:
                 Controller.BeginCapture();
                 break;
-            case ToastActionId.OpenResult when _lastOutcome is not null:
+            case ToastActionId.OpenInWindow when _lastOutcome is not null:
                 OpenResult(_lastOutcome);
                 break;
-            case ToastActionId.OpenHistory:
+            case ToastActionId.History:
                 OpenHistory();
+                break;
+            case ToastActionId.CopyImage when _lastOutcome?.Image is { } image:
+                CopyImage(image);
+                break;
+            case ToastActionId.EnhanceSmallText:
+                // The setting is turned on and saved first, so the repeat already reads it.
+                ApplySettings(CurrentSettings with
+                {
+                    Recognition = CurrentSettings.Recognition with { EnhanceSmallText = true },
+                });
+                _ = Controller.RepeatLastAsync();
                 break;
         }
     }
@@ -249,7 +265,7 @@ public sealed class AppServices : IDisposable
     {
         Application.Current?.Dispatcher.BeginInvoke(() =>
         {
-            var window = new ResultWindow(outcome, _logger);
+            var window = new ResultWindow(outcome, _logger, CurrentSettings.Recognition.DetectBarcodes);
             // The result window is hidden from capture once it has a handle, as the overlay is.
             window.SourceInitialized += (_, _) => Exclusion.Register(window);
             window.ReRecognizeRequested += rect => _ = ReRecognizeAsync(rect);
@@ -289,16 +305,53 @@ public sealed class AppServices : IDisposable
     /// Применение изменений из настроек: тема перекладывается в реальном времени, хоткеи
     /// перерегистрируются немедленно (регистрация заодно проверяет, что выбор не занят Windows).
     /// </summary>
-    private void ApplySettings(AppSettings updated)
+    internal void ApplySettings(AppSettings updated)
     {
         // Memory is updated before saving, so a failure in Save still leaves the new settings in
         // use for this run.
         CurrentSettings = updated;
         _composition.SettingsStore.Save(updated);
         _theme.Apply(updated.General.Theme);
+        ApplyRunAtStartup(updated.General.RunAtStartup);
         // Hotkey failures here are logged as a count only; no toast is shown.
         var failed = Hotkeys.RegisterAll(updated.Hotkeys);
         _logger.Info($"Настройки сохранены, хоткеи перерегистрированы (отказов {failed.Count}).");
+    }
+
+    /// <summary>Автозапуск: значение в разделе Run пользователя ставится или убирается.</summary>
+    private void ApplyRunAtStartup(bool enabled)
+    {
+        try
+        {
+            using var run = Registry.CurrentUser.CreateSubKey(RunKeyPath);
+            if (enabled && Environment.ProcessPath is { } exe)
+            {
+                run.SetValue(RunValueName, $"\"{exe}\"");
+            }
+            else
+            {
+                run.DeleteValue(RunValueName, throwOnMissingValue: false);
+            }
+        }
+        catch (Exception ex)
+        {
+            // A refused registry write leaves the setting saved; only the log tells of it.
+            _logger.Warning("Автозапуск: запись в реестр не удалась.", ex);
+        }
+    }
+
+    /// <summary>Картинка последнего распознавания в буфер — кнопка тоста «копировать картинку».</summary>
+    private void CopyImage(ClipboardImage image)
+    {
+        try
+        {
+            new WpfClipboardWriter().WriteImage(image);
+            ShowToast(ToastFactory.Copied("Картинка скопирована", CurrentSettings));
+        }
+        catch (Exception ex)
+        {
+            _logger.Error("Копирование картинки не удалось.", ex);
+        }
     }
 
     private async Task ReRecognizeAsync(PixelRect rect)
@@ -398,7 +451,7 @@ public sealed class AppServices : IDisposable
                 () => Element("SettingsButton"))
         };
 
-        CoachMarkOverlay.Start(mainWindow, steps).Completed += finishedAll =>
+        Doslovno.App.Onboarding.CoachMarkOverlay.Start(mainWindow, steps).Completed += finishedAll =>
             _logger.Info($"Обучающий тур закрыт, пройден до конца: {finishedAll}.");
     }
 

@@ -64,7 +64,7 @@ public sealed class CaptureController
             _logger.Error("Снимок экрана не удался.", ex);
             // A failed snapshot is reported with the same "nothing recognised" toast as an empty
             // result.
-            ToastRequested?.Invoke(ToastFactory.NothingRecognized(noKeyboard: false));
+            ToastRequested?.Invoke(ToastFactory.NothingRecognized(imageAvailable: false));
             return;
         }
 
@@ -95,7 +95,7 @@ public sealed class CaptureController
         // A null outcome means there is no last region to repeat.
         if (outcome is null)
         {
-            ToastRequested?.Invoke(ToastFactory.NothingRecognized(noKeyboard: false));
+            ToastRequested?.Invoke(ToastFactory.NothingRecognized(imageAvailable: false));
             return;
         }
 
@@ -127,7 +127,7 @@ public sealed class CaptureController
         catch (Exception ex)
         {
             _logger.Error("Распознавание не удалось.", ex);
-            ToastRequested?.Invoke(ToastFactory.NothingRecognized(noKeyboard: false));
+            ToastRequested?.Invoke(ToastFactory.NothingRecognized(imageAvailable: false));
         }
     }
 

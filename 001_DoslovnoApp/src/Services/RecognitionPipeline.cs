@@ -1,3 +1,4 @@
+using System.Media;
 using Doslovno.App.Capture;
 using Doslovno.Core.Capture;
 using Doslovno.Core.Clipboard;
@@ -60,7 +61,7 @@ public sealed class RecognitionPipeline : IDisposable
         _settings = settings ?? throw new ArgumentNullException(nameof(settings));
         _clipboardWriter = clipboardWriter ?? new WpfClipboardWriter();
         _retryPolicy = retryPolicy ?? new ClipboardRetryPolicy();
-        _engine = engine ?? RecognizerFactory.Create(logger: message => logger.Debug(message));
+        _engine = engine ?? RecognizerFactory.Create(trace: message => logger.Debug(message));
     }
 
     /// <summary>Последняя область распознавания — для «Повторить последнюю область» (SRS §12.5).</summary>
@@ -126,19 +127,20 @@ public sealed class RecognitionPipeline : IDisposable
         }
         else
         {
-            if (copyAction == PostRecognitionAction.CopyAndShowNotification)
+            if (copyAction == PostRecognitionAction.Copy)
             {
                 var writeOutcome = _retryPolicy.Execute(_clipboardWriter, writeRequest);
                 toast = writeOutcome.Succeeded
-                    ? ToastFactory.ForRecognition(recognition, processedText, settings, copied: true)
+                    ? ToastFactory.ForRecognition(recognition, processedText, settings)
                     : ToastFactory.ClipboardFailed(writeOutcome);
                 if (!writeOutcome.Succeeded) _logger.Warning($"Буфер обмена: {writeOutcome.FailureReason}");
+                PlayCopiedSound(writeOutcome, settings);
             }
             else
             {
                 // With any other setting nothing is written to the clipboard, yet the notification
-                // is still built with copied: true.
-                toast = ToastFactory.ForRecognition(recognition, processedText, settings, copied: true);
+                // is still the one built for a recognition.
+                toast = ToastFactory.ForRecognition(recognition, processedText, settings);
             }
 
             historyEntry = StoreHistory(recognition, processedText, capture, language, settings);
@@ -154,7 +156,7 @@ public sealed class RecognitionPipeline : IDisposable
     public async Task<PipelineOutcome?> RepeatLastAsync(VirtualDesktop desktop, CancellationToken cancellationToken = default)
     {
         var outcome = LastRegion.Resolve(desktop);
-        if (outcome.Status != RepeatStatus.Ok)
+        if (outcome.Status != RepeatStatus.Ready)
         {
             _logger.Info($"Повтор области: {outcome}");
             return null;
@@ -177,7 +179,16 @@ public sealed class RecognitionPipeline : IDisposable
         // Uses the current settings, not the ones from the original run, so a Copy setting changed
         // in between changes the payload.
         var writeRequest = ClipboardPayloadBuilder.Build(outcome.Recognition, settings.Copy, outcome.Image);
-        return _retryPolicy.Execute(_clipboardWriter, writeRequest);
+        var writeOutcome = _retryPolicy.Execute(_clipboardWriter, writeRequest);
+        PlayCopiedSound(writeOutcome, settings);
+        return writeOutcome;
+    }
+
+    /// <summary>Звук «скопировано» (Copy.PlaySound) — только когда запись в буфер удалась.</summary>
+    private static void PlayCopiedSound(ClipboardWriteOutcome writeOutcome, AppSettings settings)
+    {
+        // Zero attempts means there was nothing to write, so nothing was copied.
+        if (writeOutcome.Succeeded && writeOutcome.Attempts > 0 && settings.Copy.PlaySound) SystemSounds.Asterisk.Play();
     }
 
     private HistoryEntry? StoreHistory(
@@ -194,13 +205,12 @@ public sealed class RecognitionPipeline : IDisposable
         var entry = new HistoryEntry(
             Id: 0,
             Text: processedText,
-            CustomTitle: null,
+            ThumbnailPath: null,
             CapturedAt: region.CapturedAt,
-            Rect: region.Rect,
+            Region: region.Rect,
             MonitorIndex: region.MonitorIndex,
             Language: language,
-            Engine: recognition.EngineName,
-            HasImageCopy: false);
+            EngineName: recognition.EngineName);
 
         var (outcome, saved) = _history.Add(entry, settings.History);
         // Any result other than Added returns the saved value as given, which may be null.
@@ -219,8 +229,8 @@ public sealed class RecognitionPipeline : IDisposable
         var languages = RecognitionLanguages.None;
         if (settings.Russian) languages |= RecognitionLanguages.Russian;
         if (settings.English) languages |= RecognitionLanguages.English;
-        // With neither language enabled it falls back to Auto rather than None.
-        return languages != RecognitionLanguages.None ? languages : RecognitionLanguages.Auto;
+        // With neither language enabled it falls back to both languages rather than None.
+        return languages != RecognitionLanguages.None ? languages : RecognitionLanguages.RussianAndEnglish;
     }
 
     public void Dispose()

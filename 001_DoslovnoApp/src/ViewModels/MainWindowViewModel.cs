@@ -163,13 +163,13 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     private void ApplySettingsNotice(SettingsLoadResult load)
     {
-        // Only Migrated and Corrupted produce a notice; every other status clears the text and
+        // Only Migrated and Quarantined produce a notice; every other status clears the text and
         // hides the banner.
         SettingsNoticeText = load.Status switch
         {
             SettingsLoadStatus.Migrated =>
                 "Настройки перенесены с прежней версии.",
-            SettingsLoadStatus.Corrupted =>
+            SettingsLoadStatus.Quarantined =>
                 "Файл настроек был повреждён. Применены значения по умолчанию, старый файл сохранён рядом.",
             _ => string.Empty,
         };

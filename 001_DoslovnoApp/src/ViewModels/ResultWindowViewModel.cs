@@ -125,7 +125,7 @@ public sealed partial class ResultWindowViewModel : ObservableObject
     {
         Doslovno.Core.Recognition.TextLanguage.Russian => "Русский",
         Doslovno.Core.Recognition.TextLanguage.English => "Английский",
-        Doslovno.Core.Recognition.TextLanguage.RussianAndEnglish => "Русский + Английский",
+        Doslovno.Core.Recognition.TextLanguage.Mixed => "Русский + Английский",
         _ => "—",
     };
 
@@ -222,9 +222,9 @@ public sealed partial class ResultWindowViewModel : ObservableObject
 
     private void Put(ClipboardWriteRequest request, string successMessage)
     {
-        // An Empty payload is refused before the retry policy runs, so nothing is written to the
+        // A Nothing payload is refused before the retry policy runs, so nothing is written to the
         // clipboard.
-        if (request.Kind == ClipboardPayloadKind.Empty)
+        if (request.Kind == ClipboardPayloadKind.Nothing)
         {
             StatusText = "Копировать нечего";
             return;
@@ -267,7 +267,7 @@ public sealed partial class ResultWindowViewModel : ObservableObject
             return;
         }
 
-        var mode = value ? TextLayoutMode.Continuous : TextLayoutMode.Spatial;
+        var mode = value ? TextLayoutMode.Continuous : TextLayoutMode.AsOnScreen;
         // Reruns post-processing on the stored recognition result, replacing any manual edits in
         // Text.
         Text = TextPostProcessor.Process(_outcome.Recognition, mode);

@@ -237,13 +237,13 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
             // CheckAll returns key/conflict pairs; when a row's key is absent, FirstOrDefault
             // yields the default pair, whose conflict is treated here as "no conflict", so stale
             // messages from an earlier pass are cleared.
-            var found = conflicts.FirstOrDefault(c => string.Equals(c.key, row.Key, StringComparison.Ordinal));
-            if (found.conflict.HasConflict)
+            var found = conflicts.FirstOrDefault(c => string.Equals(c.AssignedTo, row.Key, StringComparison.Ordinal));
+            if (found.Conflict.HasConflict)
             {
                 row.HasConflict = true;
-                row.ConflictMessage = found.conflict.Kind == HotkeyConflictKind.SystemReserved
-                    ? $"Комбинация занята системой ({found.conflict.ConflictsWith}). Выберите другую или освободите в Windows."
-                    : $"Комбинация уже назначена другому действию ({TitleOf(found.conflict.ConflictsWith)}).";
+                row.ConflictMessage = found.Conflict.Kind == HotkeyConflictKind.System
+                    ? $"Комбинация занята системой ({found.Conflict.ConflictsWith}). Выберите другую или освободите в Windows."
+                    : $"Комбинация уже назначена другому действию ({TitleOf(found.Conflict.ConflictsWith)}).";
             }
             else
             {
