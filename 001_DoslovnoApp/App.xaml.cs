@@ -40,6 +40,9 @@ public partial class App : Application
             OpenSettingsAction = () => services.OpenSettings(SettingsSection.General),
         };
         viewModel.Refresh(services.History, services.Pipeline.LastRegion, DateTimeOffset.Now);
+        // Completed is raised on the dispatcher, so the window shows each new capture at once.
+        services.Controller.Completed += _ =>
+            viewModel.Refresh(services.History, services.Pipeline.LastRegion, DateTimeOffset.Now);
 
         var mainWindow = new MainWindow(viewModel, () => services.CurrentSettings);
         MainWindow = mainWindow;

@@ -5,6 +5,7 @@ using H.NotifyIcon;
 using Microsoft.Win32;
 using Doslovno.App.Capture;
 using Doslovno.App.Notifications;
+using Doslovno.App.Onboarding;
 using Doslovno.App.Startup;
 using Doslovno.App.ViewModels;
 using Doslovno.App.Windows;
@@ -451,7 +452,7 @@ public sealed class AppServices : IDisposable
                 () => Element("SettingsButton"))
         };
 
-        Doslovno.App.Onboarding.CoachMarkOverlay.Start(mainWindow, steps).Completed += finishedAll =>
+        CoachMarkOverlay.Start(mainWindow, steps).Completed += finishedAll =>
             _logger.Info($"Обучающий тур закрыт, пройден до конца: {finishedAll}.");
     }
 
