@@ -71,8 +71,11 @@ public sealed class PreprocessingRecognizer : ITextRecognizer
         ArgumentNullException.ThrowIfNull(image);
 
         // EnhanceSmallText off means scale 1, so the picture is only greyed (and maybe inverted)
-        // and never retried.
-        var scale = options.EnhanceSmallText ? ImagePreprocessor.RecommendedUpscale(image) : 1;
+        // and never retried. A dark theme that is to be inverted is judged as it will be read.
+        var scale = options.EnhanceSmallText
+            ? ImagePreprocessor.RecommendedUpscale(
+                options.AutoInvertDarkThemes && ImagePreprocessor.NeedsInversion(image) ? ImagePreprocessor.Invert(image) : image)
+            : 1;
         var prepared = Prepare(image, options, scale);
 
         var result = await _inner.RecognizeAsync(prepared, options, cancellationToken).ConfigureAwait(false);

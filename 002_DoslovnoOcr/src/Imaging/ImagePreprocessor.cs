@@ -386,9 +386,9 @@ public static class ImagePreprocessor
 
         if (enhanceSmallText)
         {
-            // The scale is estimated on the gray image before inversion, so a dark theme is judged
-            // as its own light-on-dark content.
-            result = Upscale(result, RecommendedUpscale(result));
+            // The scale is estimated on the picture as it will be read: a dark theme that is to be
+            // inverted is judged as dark text on light, so its background does not count as ink.
+            result = Upscale(result, RecommendedUpscale(autoInvert && NeedsInversion(result) ? Invert(result) : result));
         }
 
         // Inversion comes after upscaling and before binarization, so the median is taken from the

@@ -24,6 +24,15 @@ public sealed class ImagePreprocessorTests
     }
 
     [Fact]
+    public void PrepareJudgesADarkThemeAsItWillBeRead()
+    {
+        var prepared = ImagePreprocessor.Prepare(ImagePreprocessor.Invert(Band(5)), enhanceSmallText: true, autoInvert: true);
+
+        Assert.Equal((120, 90), (prepared.Width, prepared.Height));
+        Assert.Equal(255, ImagePreprocessor.MedianLuminance(prepared));
+    }
+
+    [Fact]
     public void OtsuSplitsTwoLevelsIntoBlackAndWhite()
     {
         byte[] pixels = [40, 45, 200, 210, 40, 205, 50, 200];

@@ -40,4 +40,18 @@ public sealed class PreprocessingRecognizerTests
         Assert.All(inner.Seen, p => Assert.Equal(PixelFormatKind.Gray8, p.Format));
         Assert.All(inner.Seen, p => Assert.Equal(255, ImagePreprocessor.MedianLuminance(p)));
     }
+
+    [Fact]
+    public async Task SmallLightTextOnADarkThemeIsEnlargedOnTheFirstPass()
+    {
+        // Black 40×30 with a light band 5 rows high: the band, not the background, is the line.
+        var bgra = new byte[40 * 30 * 4];
+        Array.Fill(bgra, (byte)230, 40 * 5 * 4, 40 * 5 * 4);
+        var inner = new BlindRecognizer();
+
+        await new PreprocessingRecognizer(inner).RecognizeAsync(
+            new PixelBuffer(40, 30, PixelFormatKind.Bgra32, bgra), RecognitionOptions.Default);
+
+        Assert.Equal([(120, 90)], inner.Seen.Select(p => (p.Width, p.Height)));
+    }
 }

@@ -51,7 +51,7 @@ public sealed class TesseractRecognitionTests
     public async Task ReadsRussianAndEnglishLinesWithBoxesOnTheGivenPicture(bool lightOnDark)
     {
         var picture = AsBgra(WordsGray(), lightOnDark);
-        // Dark text is judged for the upscale (×2) only; light-on-dark goes through the ×2 retry.
+        // Light-on-dark shows no line of its own; the recognizer judges it inverted, as dark text (×2).
         Assert.Equal(lightOnDark ? 1 : 2, ImagePreprocessor.RecommendedUpscale(picture));
         var recognizer = await ReadyRecognizer(SystemTessdata);
         Assert.True(recognizer.Availability == RecognizerAvailability.Available, recognizer.UnavailabilityReason);
