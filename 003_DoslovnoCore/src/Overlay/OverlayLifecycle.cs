@@ -30,6 +30,7 @@ public sealed class OverlayLifecycle
     private OverlayCloseReason? _lastCloseReason;
     private DateTimeOffset _lastActivity;
     private bool _closing;
+    private int _cycle;
 
     public OverlayLifecycle(
         Func<DateTimeOffset> clock,
@@ -108,6 +109,7 @@ public sealed class OverlayLifecycle
             // A new cycle clears the previous close reason, so LastCloseReason is null for as long
             // as the overlay stays visible.
             _lastCloseReason = null;
+            _cycle++;
             TransitionTo(OverlayState.Showing, reason: null);
             return true;
         }
@@ -263,7 +265,12 @@ public sealed class OverlayLifecycle
         ArgumentNullException.ThrowIfNull(recognize);
         // Throws if the overlay is hidden or closing; in that case recognize is never called and
         // no close is attempted.
-        BeginRecognition();
+        int cycle;
+        lock (_gate)
+        {
+            BeginRecognition();
+            cycle = _cycle;
+        }
         var recognized = false;
         try
         {
@@ -275,8 +282,14 @@ public sealed class OverlayLifecycle
         finally
         {
             // If the overlay was already closed while recognition ran (Esc, focus loss, watchdog),
-            // this returns false and the earlier close reason stays.
-            EnsureClosed(recognized ? OverlayCloseReason.RecognitionCompleted : OverlayCloseReason.RecognitionFailed);
+            // the earlier close reason stays, and a cycle shown since then is left open.
+            lock (_gate)
+            {
+                if (cycle == _cycle)
+                {
+                    EnsureClosed(recognized ? OverlayCloseReason.RecognitionCompleted : OverlayCloseReason.RecognitionFailed);
+                }
+            }
         }
     }
 

@@ -272,7 +272,7 @@ public static partial class EntityExtractor
     /// The same separator must appear twice, so "12.05/2024" is not a date; the lookarounds stop
     /// matching inside longer dotted or slashed runs.
     /// </summary>
-    [GeneratedRegex(@"(?<![\d.\/])(?<d>\d{1,2})(?<sep>[.\/])(?<m>\d{1,2})\k<sep>(?<y>\d{4}|\d{2})(?![\d.\/])")]
+    [GeneratedRegex(@"(?<![\d.\/])(?<d>\d{1,2})(?<sep>[.\/])(?<m>\d{1,2})\k<sep>(?<y>\d{4}|\d{2})(?!\d|[.\/]\d)")]
     private static partial Regex DayFirstDateRegex();
 
     [GeneratedRegex(@"(?<![\d-])(?<y>\d{4})-(?<m>\d{2})-(?<d>\d{2})(?![\d-])")]

@@ -125,6 +125,23 @@ public class OverlayLifecycleTests
     }
 
     [Fact]
+    public void RunRecognition_OutlivedByItsCycle_LeavesTheNextShownCycleOpen()
+    {
+        var overlay = Create();
+        overlay.EnsureShown();
+
+        overlay.RunRecognition(() =>
+        {
+            overlay.NotifyEscapePressed();
+            overlay.EnsureShown();
+        });
+
+        Assert.Equal(OverlayState.Showing, overlay.State);
+        Assert.Null(overlay.LastCloseReason);
+        Assert.Equal(1, _teardowns);
+    }
+
+    [Fact]
     public void BeginSelection_WhenHiddenOrRecognizing_Throws()
     {
         var overlay = Create();

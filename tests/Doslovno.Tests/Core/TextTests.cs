@@ -80,6 +80,7 @@ public class EntityExtractorTests
     [InlineData("сервер 192.168.0.1 недоступен", EntityKind.IpAddress, "192.168.0.1")]
     [InlineData("звоните +7 (912) 345-67-89", EntityKind.Phone, "+7 (912) 345-67-89")]
     [InlineData("срок 29.02.2024, позже", EntityKind.Date, "29.02.2024")]
+    [InlineData("Срок — 29.02.2024.", EntityKind.Date, "29.02.2024")]
     [InlineData("срок 2024-02-29", EntityKind.Date, "2024-02-29")]
     [InlineData("итого 1 250 000,50 ₽", EntityKind.Number, "1 250 000,50 ₽")]
     public void Extract_FindsEachKind(string text, EntityKind kind, string value)
