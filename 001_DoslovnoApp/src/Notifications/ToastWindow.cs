@@ -36,7 +36,7 @@ public sealed class ToastWindow : Window
         Topmost = true;
         SizeToContent = SizeToContent.WidthAndHeight;
         Background = Brushes.Transparent;
-        AllowsTransparency = false;
+        AllowsTransparency = true;
 
         Content = BuildContent(model);
 

@@ -3,6 +3,7 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using Doslovno.App.Capture;
 using Brushes = System.Windows.Media.Brushes;
 
 namespace Doslovno.App.Onboarding;
@@ -31,6 +32,7 @@ public sealed class CoachMarkOverlay : Window
     private readonly Canvas _canvas = new();
     private int _index;
     private bool _finishedRaised;
+    private bool _closed;
 
     private CoachMarkOverlay(Window followed, IReadOnlyList<CoachStep> steps)
     {
@@ -116,6 +118,13 @@ public sealed class CoachMarkOverlay : Window
         {
             if (e.Key == Key.Escape)
                 Finish(false);
+        };
+        // The system close shortcut closes the overlay without Skip or Escape; the tour is then
+        // finished as skipped, and the window that is already closed is not closed again.
+        Closed += (_, _) =>
+        {
+            _closed = true;
+            Finish(false);
         };
     }
 
@@ -257,10 +266,15 @@ public sealed class CoachMarkOverlay : Window
     private void Reposition()
     {
         // Left, Top and ActualWidth of a maximized window report its restored bounds, so the work
-        // area is used instead.
+        // area of the host's own monitor is used instead, turned from its pixels into units.
         if (_followed.WindowState == WindowState.Maximized)
         {
-            var work = SystemParameters.WorkArea; // полоска заголовка остаётся снаружи
+            var centre = _followed.PointToScreen(new Point(_followed.ActualWidth / 2, _followed.ActualHeight / 2));
+            var desktop = MonitorEnumerator.Enumerate();
+            var monitor = desktop.FindByPoint((int)centre.X, (int)centre.Y) ?? desktop.Primary;
+            var pixels = monitor.WorkArea;
+            var scale = monitor.Dpi.Factor;
+            var work = new Rect(pixels.Left / scale, pixels.Top / scale, pixels.Width / scale, pixels.Height / scale); // полоска заголовка остаётся снаружи
             Left = work.Left;
             Top = work.Top + TitleBarInset;
             Width = work.Width;
@@ -331,7 +345,8 @@ public sealed class CoachMarkOverlay : Window
         _followed.IsVisibleChanged -= OnFollowedVisibleChanged;
         _followed.Closed -= OnFollowedClosed;
         // The overlay is closed before Completed is raised, so handlers see the tour already gone.
-        Close();
+        if (!_closed)
+            Close();
         Completed?.Invoke(finishedAll);
     }
 

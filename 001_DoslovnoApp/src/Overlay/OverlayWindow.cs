@@ -38,6 +38,8 @@ public sealed partial class OverlayWindow : Window
     private readonly TextBlock _magnifierLabel;
 
     private SelectionFrame? _selection;
+    // Where the cursor grabbed the frame being moved, from the frame's top-left corner.
+    private (int X, int Y) _grabOffset;
     private SelectionMode _mode;
     private PixelRect? _windowPick;
     private double _toDevice = 1;
@@ -240,6 +242,7 @@ public sealed partial class OverlayWindow : Window
             if (handle != ResizeHandle.None)
             {
                 _selection = current.WithActiveHandle(handle);
+                _grabOffset = (point.X - current.Rect.X, point.Y - current.Rect.Y);
                 CaptureMouse();
                 return;
             }
@@ -273,7 +276,7 @@ public sealed partial class OverlayWindow : Window
             _selection = current.ActiveHandle switch
             {
                 ResizeHandle.None => current,
-                ResizeHandle.Move => current.MoveTo(point.X - current.Rect.Width / 2, point.Y - current.Rect.Height / 2),
+                ResizeHandle.Move => current.MoveTo(point.X - _grabOffset.X, point.Y - _grabOffset.Y),
                 _ => current.ResizeTo(current.ActiveHandle, point.X, point.Y),
             };
             UpdateVisuals();

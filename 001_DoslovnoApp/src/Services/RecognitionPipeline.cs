@@ -138,9 +138,13 @@ public sealed class RecognitionPipeline : IDisposable
             }
             else
             {
-                // With any other setting nothing is written to the clipboard, yet the notification
-                // is still the one built for a recognition.
-                toast = ToastFactory.ForRecognition(recognition, processedText, settings);
+                // With any other setting nothing is written to the clipboard, so a success toast is
+                // titled as a recognition and not as a copy.
+                var recognized = ToastFactory.ForRecognition(recognition, processedText, settings);
+                toast = recognized.Kind == ToastKind.Success
+                    ? new ToastModel(recognized.Kind, ToastFactory.RecognizedTitle, recognized.Snippet,
+                        recognized.CharCount, recognized.WordCount, recognized.Hint, recognized.Buttons)
+                    : recognized;
             }
 
             historyEntry = StoreHistory(recognition, processedText, capture, language, settings);

@@ -29,6 +29,9 @@ public static class ToastFactory
     /// а не восклицание.</summary>
     public const string SuccessTitle = "текст скопирован";
 
+    /// <summary>Заголовок тоста успеха, когда текст распознан, но в буфер не записан.</summary>
+    public const string RecognizedTitle = "текст распознан";
+
     /// <summary>Заголовок тоста о пустом результате.</summary>
     public const string NothingRecognizedTitle = "текст не найден";
 
