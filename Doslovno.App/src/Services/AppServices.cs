@@ -153,7 +153,7 @@ public sealed class AppServices : IDisposable
                 0, 0,
                 $"Заняты: {names}. Назначьте другие сочетания в настройках.",
                 Array.Empty<ToastButton>(),
-                ToastModel.MockupLifetime));
+                ToastModel.DefaultLifetime));
         }
 
         CreateTray(mainWindow);

@@ -16,7 +16,7 @@ public sealed class ClipboardRetryPolicy
    /// <summary>По умолчанию между попытками — 300 мс.</summary>
    public static readonly TimeSpan DefaultDelay = TimeSpan.FromMilliseconds(300);
 
-   private readonly Action<TimeSpan> _delay;
+   private readonly Action<TimeSpan> _delayAction;
 
    public ClipboardRetryPolicy(
       int maxAttempts = DefaultMaxAttempts,
@@ -34,7 +34,7 @@ public sealed class ClipboardRetryPolicy
 
       MaxAttempts = maxAttempts;
       Delay = pause;
-      _delay = delayAction ?? Thread.Sleep;
+      _delayAction = delayAction ?? Thread.Sleep;
    }
 
    /// <summary>Сколько всего попыток сделается.</summary>
@@ -81,7 +81,7 @@ public sealed class ClipboardRetryPolicy
          // invoke the sleep action.
          if (attempt < MaxAttempts && Delay > TimeSpan.Zero)
          {
-            _delay(Delay);
+            _delayAction(Delay);
          }
       }
 

@@ -13,7 +13,7 @@ public readonly record struct DpiScale {
     /// <summary>
     /// Соответствует масштабированию Windows: 96 dpi = 100 %, 120 = 125 %, 144 = 150 %, 192 = 200 %.
     /// </summary>
-    public static readonly DpiScale Scale100 = new(96);
+    public static readonly DpiScale Scale100 = new(BaseDpi);
     public static readonly DpiScale Scale125 = new(120);
     public static readonly DpiScale Scale150 = new(144);
     public static readonly DpiScale Scale200 = new(192);

@@ -28,8 +28,7 @@ public sealed record MonitorInfo(
     public long IntersectionArea(PixelRect rect) {
         // Disjoint areas give Empty, whose Area is 0, so monitors can be ranked by overlap without
         // special cases.
-        var intersection = Bounds.Intersect(rect);
-        return intersection.Area;
+        return Bounds.Intersect(rect).Area;
     }
 
     /// <summary>Переводит координату из виртуального рабочего стола в координату этого монитора.</summary>

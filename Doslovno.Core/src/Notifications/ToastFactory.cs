@@ -154,7 +154,7 @@ public static class ToastFactory
                 "Успешная запись в буфер тоста об отказе не требует.", nameof(outcome));
         }
 
-        // All three kinds pass lifetime null, so each one lives for ToastModel.MockupLifetime.
+        // All three kinds pass lifetime null, so each one lives for ToastModel.DefaultLifetime.
         return new ToastModel(
             ToastKind.Warning,
             title: ClipboardBusyTitle,

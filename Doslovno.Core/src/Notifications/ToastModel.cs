@@ -7,7 +7,7 @@ namespace Doslovno.Core.Notifications;
 public sealed record ToastModel
 {
     /// <summary>Срок показа тоста по умолчанию — 10 секунд.</summary>
-    public static readonly TimeSpan MockupLifetime = TimeSpan.FromSeconds(10);
+    public static readonly TimeSpan DefaultLifetime = TimeSpan.FromSeconds(10);
 
     /// <summary>Создаёт модель тоста.</summary>
     /// <param name="kind">Вид тоста.</param>
@@ -17,7 +17,7 @@ public sealed record ToastModel
     /// <param name="wordCount">Число слов; не отрицательное.</param>
     /// <param name="hint">Подсказка; пустая строка — подсказки нет.</param>
     /// <param name="buttons">Кнопки тоста.</param>
-    /// <param name="lifetime">Срок показа; <c>null</c> — <see cref="MockupLifetime"/>.</param>
+    /// <param name="lifetime">Срок показа; <c>null</c> — <see cref="DefaultLifetime"/>.</param>
     public ToastModel(
         ToastKind kind,
         string title,
@@ -41,7 +41,7 @@ public sealed record ToastModel
 
         // The check runs on the effective value, so an explicit TimeSpan.Zero or a negative
         // lifetime throws, while null always passes with 10 seconds.
-        var effectiveLifetime = lifetime ?? MockupLifetime;
+        var effectiveLifetime = lifetime ?? DefaultLifetime;
         if (effectiveLifetime <= TimeSpan.Zero)
         {
             throw new ArgumentOutOfRangeException(

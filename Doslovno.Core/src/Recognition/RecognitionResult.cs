@@ -60,7 +60,7 @@ public sealed class RecognitionResult
             var confident = AllWords.Where(w => w.HasConfidence).Select(w => w.Confidence).ToList();
             // -1 is a sentinel meaning no word had a confidence. It must not be averaged with real
             // values.
-            return confident.Count == 0 ? -1 : confident.Average();
+            return confident.Count == 0 ? RecognizedWord.UnknownConfidence : confident.Average();
         }
     }
 

@@ -29,7 +29,7 @@ public sealed class RecognizedLine
             // Words without confidence are skipped rather than counted as zero. E.g. 0.8, 0.6 and
             // one unknown give 0.7.
             var confident = Words.Where(w => w.HasConfidence).Select(w => w.Confidence).ToList();
-            return confident.Count == 0 ? -1 : confident.Average();
+            return confident.Count == 0 ? RecognizedWord.UnknownConfidence : confident.Average();
         }
     }
 

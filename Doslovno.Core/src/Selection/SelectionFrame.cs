@@ -153,13 +153,13 @@ public readonly record struct SelectionFrame
             var movesRight = handle.MovesRightEdge();
             // The anchor is the edge opposite the moving one: left when the right edge moves,
             // right when the left edge moves.
-            var (lo, hi, resolved) = ResolveAxis(
+            var (lo, hi, flipped) = ResolveAxis(
                 movesRight ? left : right, x, anchorIsLow: movesRight, MinSize, Bounds.Left, Bounds.Right);
             left = lo;
             right = hi;
             // When the moving edge has crossed the anchor, the handle is mirrored, so later DragTo
             // calls keep moving the edge that is now on the other side.
-            if (resolved)
+            if (flipped)
             {
                 active = active.FlipHorizontally();
             }
@@ -170,11 +170,11 @@ public readonly record struct SelectionFrame
             var movesBottom = handle.MovesBottomEdge();
             // The vertical axis is resolved the same way and independently. A corner can therefore
             // flip on one axis, on both, or on neither within a single call.
-            var (lo, hi, resolved) = ResolveAxis(
+            var (lo, hi, flipped) = ResolveAxis(
                 movesBottom ? top : bottom, y, anchorIsLow: movesBottom, MinSize, Bounds.Top, Bounds.Bottom);
             top = lo;
             bottom = hi;
-            if (resolved)
+            if (flipped)
             {
                 active = active.FlipVertically();
             }
@@ -291,10 +291,10 @@ public readonly record struct SelectionFrame
     /// <summary>
     /// Одна ось жеста: опора (<paramref name="anchor"/>) стоит, движимый край
     /// (<paramref name="moving"/>) идет за курсором, размер не опускается ниже
-    /// <paramref name="min"/>, оба края остаются в пределах границ. <c>Resolved</c> —
+    /// <paramref name="min"/>, оба края остаются в пределах границ. <c>Flipped</c> —
     /// край перешел на другую сторону опоры и маркер нужно отразить.
     /// </summary>
-    private static (int Lo, int Hi, bool Resolved) ResolveAxis(
+    private static (int Lo, int Hi, bool Flipped) ResolveAxis(
         int anchor,
         int moving,
         bool anchorIsLow,
@@ -308,9 +308,9 @@ public readonly record struct SelectionFrame
         moving = Math.Clamp(moving, boundsLo, boundsHi);
 
         // Выше ли опоры движимый край; совпадение с опорой считается прежней стороной.
-        var resolved = anchorIsLow ? moving >= anchor : moving > anchor;
+        var movingIsAbove = anchorIsLow ? moving >= anchor : moving > anchor;
 
-        if (resolved)
+        if (movingIsAbove)
         {
             // Example: anchor 100, min 10, cursor at 103. The edge is pushed to 110, so the frame
             // never narrows below the minimum.
@@ -318,7 +318,7 @@ public readonly record struct SelectionFrame
             if (moving > boundsHi)
             {
                 // Выше опоры места под минимум нет — край уходит ниже нее.
-                resolved = false;
+                movingIsAbove = false;
                 // Example: bounds 0..105, anchor 100, min 10. 110 does not fit, so the edge goes
                 // to 90 and the frame stays 10 wide on the other side.
                 moving = anchor - min;
@@ -331,7 +331,7 @@ public readonly record struct SelectionFrame
             moving = Math.Min(moving, anchor - min);
             if (moving < boundsLo)
             {
-                resolved = true;
+                movingIsAbove = true;
                 moving = anchor + min;
             }
         }
@@ -343,9 +343,9 @@ public readonly record struct SelectionFrame
             return (boundsLo, boundsHi, false);
         }
 
-        // The returned flag means "ended on the other side from where it started". Resolved here
-        // means "above the anchor", so it is compared with anchorIsLow.
-        return (Math.Min(anchor, moving), Math.Max(anchor, moving), resolved != anchorIsLow);
+        // The returned flag means "ended on the other side from where it started", so the side
+        // the edge ended on is compared with anchorIsLow.
+        return (Math.Min(anchor, moving), Math.Max(anchor, moving), movingIsAbove != anchorIsLow);
     }
 
     /// <summary>Сдвигает кадр обратно внутрь экрана вдоль осей, размер не трогает.</summary>

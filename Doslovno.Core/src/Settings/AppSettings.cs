@@ -50,7 +50,7 @@ public enum ClipboardPayload
 /// A single hotkey slot. <paramref name="Modifiers"/> and <paramref name="Key"/>
 /// are display-ready strings (e.g. "Ctrl+Shift" + "T") rather than a packed
 /// Win32 modifier bitmask, which keeps this record free of platform-specific
-/// VK codes and leaves parsing to the UI layer (doc/plan-mvp.md §UC2).
+/// VK codes and leaves parsing to the UI layer.
 /// </summary>
 public readonly record struct HotkeyBinding(string Modifiers, string Key, bool Enabled = true)
 {
@@ -115,7 +115,7 @@ public sealed record HotkeySettings
 
     /// <summary>
     /// Enumerates every editable slot with its current binding, e.g. for
-    /// uniqueness validation in the settings UI (doc/plan-mvp.md §UC2).
+    /// uniqueness validation in the settings UI.
     /// A new list is built on each call.
     /// </summary>
     public IReadOnlyList<(string AssignedTo, HotkeyBinding Binding)> All =>

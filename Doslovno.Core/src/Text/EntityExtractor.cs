@@ -101,11 +101,11 @@ public static partial class EntityExtractor
             case EntityKind.Url:
                 return MatchUrls(text);
             case EntityKind.Email:
-                return Simple(EmailRegex(), text, EntityKind.Email);
+                return MatchRegex(EmailRegex(), text, EntityKind.Email);
             case EntityKind.IpAddress:
-                return Simple(IpV4Regex(), text, EntityKind.IpAddress);
+                return MatchRegex(IpV4Regex(), text, EntityKind.IpAddress);
             case EntityKind.Phone:
-                return Simple(PhoneRegex(), text, EntityKind.Phone);
+                return MatchRegex(PhoneRegex(), text, EntityKind.Phone);
             case EntityKind.Date:
                 return MatchDates(text);
             case EntityKind.Number:
@@ -115,7 +115,7 @@ public static partial class EntityExtractor
         }
     }
 
-    private static IEnumerable<ExtractedEntity> Simple(Regex regex, string text, EntityKind kind)
+    private static IEnumerable<ExtractedEntity> MatchRegex(Regex regex, string text, EntityKind kind)
     {
         foreach (Match match in regex.Matches(text))
         {
@@ -253,7 +253,7 @@ public static partial class EntityExtractor
 
     private static IEnumerable<ExtractedEntity> MatchNumbers(string text)
     {
-        return Simple(NumberRegex(), text, EntityKind.Number);
+        return MatchRegex(NumberRegex(), text, EntityKind.Number);
     }
 
     [GeneratedRegex(@"\b(?:https?://|www\.)[^\s<>""'«»]+", RegexOptions.IgnoreCase)]

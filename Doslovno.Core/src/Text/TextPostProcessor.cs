@@ -6,7 +6,7 @@ namespace Doslovno.Core.Text;
 /// <summary>
 /// Post-processing of OCR'd (Tesseract) text, index by index — no dictionary, no
 /// network, zero dependencies. Each function is isolated and individually
-/// verifiable (doc/plan-mvp.md §Post-procesiranje).
+/// verifiable.
 ///
 /// Pipeline order (<see cref="Process"/>): CRLF→LF, NBSP→space, invisible chars,
 /// trim ends, join hyphenated, mode-dependent reflow, CollapseSpaces,
@@ -36,7 +36,7 @@ public static class TextPostProcessor
 
     /// <summary>
     /// Full pipeline. <paramref name="options"/> null → <see cref="TextCleanupOptions.Default"/>
-    /// (everything on). <c>TextLayoutMode.AutoDetect</c> is treated as preserve at this level.
+    /// (everything on). Any mode but <c>TextLayoutMode.Continuous</c> keeps the lines as they are.
     /// </summary>
     public static string Process(string? text, TextLayoutMode mode, TextCleanupOptions? options = null)
     {
@@ -83,7 +83,7 @@ public static class TextPostProcessor
             result = result.Replace(SoftHyphen.ToString(), string.Empty, StringComparison.Ordinal);
         }
 
-        // Anything that's not explicitly Continuous is treated as preserve.
+        // Anything that's not explicitly Continuous keeps the lines as they are.
         if (mode == TextLayoutMode.Continuous)
         {
             result = CollapseToContinuous(result);
@@ -305,23 +305,23 @@ public static class TextPostProcessor
         for (int i = 0; i < lines.Length; i++)
         {
             string line = lines[i];
-            int i0 = 0;
+            int indentLength = 0;
             // Only spaces count as indentation here; a leading tab falls into the collapsed part
             // and becomes a single space.
-            while (i0 < line.Length && line[i0] == ' ')
+            while (indentLength < line.Length && line[indentLength] == ' ')
             {
-                i0++;
+                indentLength++;
             }
 
             // An all-space line is left as it is rather than reduced to one space.
-            if (i0 == line.Length)
+            if (indentLength == line.Length)
             {
                 lines[i] = line;
                 continue;
             }
 
-            string indent = line[..i0];
-            string rest = line[i0..];
+            string indent = line[..indentLength];
+            string rest = line[indentLength..];
             var sb = new StringBuilder(rest.Length);
             bool lastWasSpace = false;
 

@@ -23,7 +23,7 @@ public class ToastFactoryTests
         Assert.Equal($"{text.Length} симв. · 4 сл.", toast.CounterText);
         Assert.False(toast.HasHint);
         Assert.Equal([ToastActionId.OpenInWindow, ToastActionId.History], toast.Buttons.Select(b => b.Id));
-        Assert.Equal(ToastModel.MockupLifetime, toast.Lifetime);
+        Assert.Equal(ToastModel.DefaultLifetime, toast.Lifetime);
     }
 
     [Fact]
