@@ -150,9 +150,9 @@ public sealed class BarcodeReader
         var y = Math.Clamp((int)Math.Floor(top), 0, height - 1);
         // Right and bottom are at least one past left and top, so a box is never narrower or
         // shorter than one pixel.
-        var right2 = Math.Clamp((int)Math.Ceiling(right), x + 1, width);
-        var bottom2 = Math.Clamp((int)Math.Ceiling(bottom), y + 1, height);
-        return PixelRect.FromBounds(x, y, right2, bottom2);
+        var clampedRight = Math.Clamp((int)Math.Ceiling(right), x + 1, width);
+        var clampedBottom = Math.Clamp((int)Math.Ceiling(bottom), y + 1, height);
+        return PixelRect.FromBounds(x, y, clampedRight, clampedBottom);
     }
 
     /// <summary>

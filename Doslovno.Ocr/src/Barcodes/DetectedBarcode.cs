@@ -7,13 +7,13 @@ namespace Doslovno.Ocr.Barcodes;
 /// </summary>
 /// <param name="Text">The decoded payload.</param>
 /// <param name="Format">ZXing’s format name as-is (<c>"QR_CODE"</c>, <c>"EAN_13"</c>, …) — so a
-/// reader can tell a QR from a codebar.</param>
+/// reader can tell a QR from a linear barcode.</param>
 /// <param name="Bounds">The code’s own rectangle (the span of ZXing’s reported points),
 /// in image coordinates.</param>
 public sealed record DetectedBarcode(string Text, string Format, PixelRect Bounds)
 {
     /// <summary>
-    /// Whether it is a two-dimensional QR code rather than a one-dimensional codebar.
+    /// Whether it is a two-dimensional QR code rather than a one-dimensional (linear) barcode.
     /// </summary>
     public bool IsQrCode => Format is "QR_CODE" or "MICRO_QR_CODE";
 

@@ -5,7 +5,7 @@ using Doslovno.Ocr.Imaging;
 namespace Doslovno.Ocr.Engines;
 
 /// <summary>
-/// Substrate, that adds a single more thing to <i>any</i> recogniser: turning the picture into
+/// Decorator that adds one more thing to <i>any</i> recogniser: turning the picture into
 /// grey and making it bigger before it is read, and reading it again when the first pass was
 /// not trustworthy.
 /// </summary>

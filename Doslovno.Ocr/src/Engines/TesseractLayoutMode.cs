@@ -1,7 +1,3 @@
-using Doslovno.Core.Recognition;
-using Doslovno.Ocr.Imaging;
-using Tesseract;
-
 namespace Doslovno.Ocr.Engines;
 
 /// <summary>

@@ -6,7 +6,6 @@ using Doslovno.Core.Recognition;
 using Doslovno.Core.Text;
 using Doslovno.Ocr.Imaging;
 using Tesseract;
-using TessPageSegMode = Tesseract.PageSegMode;
 
 namespace Doslovno.Ocr.Engines;
 
@@ -15,7 +14,7 @@ namespace Doslovno.Ocr.Engines;
 /// </summary>
 /// <remarks>
 /// <para>
-/// By default a <c>-psm 6</c> pass (<see cref="TesseractLayoutMode.SingleBlock"/>) over the
+/// By default a <c>--psm 6</c> pass (<see cref="TesseractLayoutMode.SingleBlock"/>) over the
 /// whole frame, with English put first in the language string (<see cref="EnglishFirst"/>).
 /// </para>
 /// <para>
@@ -308,11 +307,11 @@ public sealed class TesseractRecognizer : ITextRecognizer, IDisposable
         return string.Join('+', ordered);
     }
 
-    private static TessPageSegMode ToPageSegMode(TesseractLayoutMode mode) => mode switch
+    private static PageSegMode ToPageSegMode(TesseractLayoutMode mode) => mode switch
     {
-        TesseractLayoutMode.SingleBlock => TessPageSegMode.SingleBlock,
-        TesseractLayoutMode.SingleLine => TessPageSegMode.SingleLine,
-        _ => TessPageSegMode.Auto,
+        TesseractLayoutMode.SingleBlock => PageSegMode.SingleBlock,
+        TesseractLayoutMode.SingleLine => PageSegMode.SingleLine,
+        _ => PageSegMode.Auto,
     };
 
     private static List<string> CodesFor(RecognitionLanguages languages)
