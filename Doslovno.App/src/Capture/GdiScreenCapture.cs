@@ -78,7 +78,7 @@ public sealed class GdiScreenCapture : IScreenCapture, IDisposable
         {
             throw new ArgumentException($"Пустая область {area}: снимок нулевого размера невозможен.", nameof(area));
         }
-        var clock = Stopwatch.GetTimestamp();
+        var started = Stopwatch.GetTimestamp();
         nint screenDc = nint.Zero;
         nint memoryDc = nint.Zero;
         nint bitmap = nint.Zero;
@@ -117,7 +117,7 @@ public sealed class GdiScreenCapture : IScreenCapture, IDisposable
                 previous = nint.Zero;
             }
             var pixels = ReadPixels(screenDc, bitmap, area.Width, area.Height);
-            var elapsed = Stopwatch.GetElapsedTime(clock);
+            var elapsed = Stopwatch.GetElapsedTime(started);
             return new ScreenFrame(new PixelBuffer(area.Width, area.Height, PixelFormatKind.Bgra32, pixels), area, ImplementationName, elapsed);
         }
         finally

@@ -202,7 +202,7 @@ public sealed class ToastWindow : Window
         }
         foreach (var button in model.Buttons)
         {
-            var action = new Button
+            var actionButton = new Button
             {
                 Content = button.Caption.ToUpperInvariant(),
                 FontFamily = mono,
@@ -216,18 +216,18 @@ public sealed class ToastWindow : Window
                 Margin = new Thickness(8, 0, 0, 0),
                 Cursor = System.Windows.Input.Cursors.Hand,
             };
-            Identify(action, $"Toast.Button.{button.Id}");
+            Identify(actionButton, $"Toast.Button.{button.Id}");
             // The id is copied into a local variable so the click handler closes over this
             // button's id.
             var id = button.Id;
-            action.Click += (_, _) =>
+            actionButton.Click += (_, _) =>
             {
                 // Close starts before the event is raised, so the caller can act at once while the
                 // toast fades out.
                 CloseToast();
                 ActionInvoked?.Invoke(id);
             };
-            row.Children.Add(action);
+            row.Children.Add(actionButton);
         }
         // A toast with no counters and no buttons gets no row, and so no extra 8 px margin.
         if (row.Children.Count > 0)

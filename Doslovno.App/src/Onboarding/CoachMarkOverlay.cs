@@ -49,7 +49,7 @@ public sealed class CoachMarkOverlay : Window
         Topmost = followed.Topmost;
 
         var accent = FindBrush("BrushAccent", Color.FromRgb(0xFF, 0xB3, 0x47));
-        var panel = FindBrush("BrushBase", Color.FromRgb(0x0A, 0x0B, 0x0C));
+        var baseBrush = FindBrush("BrushBase", Color.FromRgb(0x0A, 0x0B, 0x0C));
         var line = FindBrush("BrushLineStrong", Color.FromRgb(0x3A, 0x41, 0x42));
         var text = FindBrush("BrushText", Color.FromRgb(0xE6, 0xE9, 0xE4));
         var dim = FindBrush("BrushTextDim", Color.FromRgb(0x8C, 0x94, 0x8C));
@@ -75,7 +75,7 @@ public sealed class CoachMarkOverlay : Window
         };
         _counter = new TextBlock { FontFamily = mono, FontSize = 10, Foreground = dim, VerticalAlignment = VerticalAlignment.Center };
         _back = CoachButton("НАЗАД", mono, text, line);
-        _next = CoachButton("ДАЛЕЕ", mono, panel, accent);
+        _next = CoachButton("ДАЛЕЕ", mono, baseBrush, accent);
         var skip = CoachButton("ПРОПУСТИТЬ", mono, dim, Brushes.Transparent);
         _back.Click += (_, _) => Move(-1);
         _next.Click += (_, _) => Move(1);
@@ -91,7 +91,7 @@ public sealed class CoachMarkOverlay : Window
         content.Children.Add(actions);
         _callout = new Border
         {
-            Background = panel,
+            Background = baseBrush,
             BorderBrush = line,
             BorderThickness = new Thickness(1),
             Padding = new Thickness(14, 10, 14, 10),
@@ -361,7 +361,7 @@ public sealed class CoachMarkOverlay : Window
     /// </summary>
     private static Button CoachButton(string caption, FontFamily font, System.Windows.Media.Brush foreground, System.Windows.Media.Brush background)
     {
-        var button = new Button
+        return new Button
         {
             Content = caption,
             FontFamily = font,
@@ -374,7 +374,6 @@ public sealed class CoachMarkOverlay : Window
             Margin = new Thickness(6, 0, 0, 0),
             Cursor = System.Windows.Input.Cursors.Hand,
         };
-        return button;
     }
 
     /// <summary>

@@ -191,10 +191,10 @@ public sealed class OnboardingWindow : Window
         {
             return brush;
         }
-        var fb = new SolidColorBrush(fallback);
+        var fallbackBrush = new SolidColorBrush(fallback);
         // Frozen brushes are immutable and can be shared across threads without change
         // notifications.
-        fb.Freeze();
-        return fb;
+        fallbackBrush.Freeze();
+        return fallbackBrush;
     }
 }

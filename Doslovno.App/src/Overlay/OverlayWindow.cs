@@ -370,8 +370,7 @@ public sealed partial class OverlayWindow : Window
 
     private void SelectCurrentMonitor()
     {
-        var mouse = Mouse.GetPosition(this);
-        var point = ToPhysical(mouse);
+        var point = ToPhysical(Mouse.GetPosition(this));
         // Если курсор не над монитором (укладка прихотлива), берём основной.
         var monitor = _desktop.FindByPoint(point.X, point.Y) ?? _desktop.Primary;
         // A monitor selection is made directly as a complete frame, without a drag, so Enter can

@@ -19,7 +19,6 @@ using System.Windows.Media.Imaging;
 using Doslovno.Core.Runtime;
 using Doslovno.Core.Settings;
 using Application = System.Windows.Application;
-using MouseAction = System.Windows.Input.MouseAction;
 
 namespace Doslovno.App.Services;
 
@@ -377,16 +376,16 @@ public sealed class AppServices : IDisposable
         var icon = BitmapFrame.Create(new Uri("pack://application:,,,/Assets/app.ico"));
 
         var menu = new ContextMenu();
-        menu.Items.Add(MenuItem("Распознать область", Controller.BeginCapture));
-        menu.Items.Add(MenuItem("Повторить последнюю", () => _ = Controller.RepeatLastAsync()));
+        menu.Items.Add(CreateMenuItem("Распознать область", Controller.BeginCapture));
+        menu.Items.Add(CreateMenuItem("Повторить последнюю", () => _ = Controller.RepeatLastAsync()));
         menu.Items.Add(new Separator());
-        menu.Items.Add(MenuItem("Окно приложения", () => RestoreMainWindow(mainWindow)));
-        menu.Items.Add(MenuItem("История", OpenHistory));
-        menu.Items.Add(MenuItem("Настройки", () => OpenSettings(SettingsSection.General)));
-        menu.Items.Add(MenuItem("О программе", () => OpenSettings(SettingsSection.About)));
-        menu.Items.Add(MenuItem("Обучение", () => StartCoachTour(mainWindow)));
+        menu.Items.Add(CreateMenuItem("Окно приложения", () => RestoreMainWindow(mainWindow)));
+        menu.Items.Add(CreateMenuItem("История", OpenHistory));
+        menu.Items.Add(CreateMenuItem("Настройки", () => OpenSettings(SettingsSection.General)));
+        menu.Items.Add(CreateMenuItem("О программе", () => OpenSettings(SettingsSection.About)));
+        menu.Items.Add(CreateMenuItem("Обучение", () => StartCoachTour(mainWindow)));
         menu.Items.Add(new Separator());
-        menu.Items.Add(MenuItem("Выход", () => Application.Current.Shutdown()));
+        menu.Items.Add(CreateMenuItem("Выход", () => Application.Current.Shutdown()));
 
         _tray = new TaskbarIcon
         {
@@ -399,7 +398,7 @@ public sealed class AppServices : IDisposable
         _tray.ForceCreate(false);
     }
 
-    private static MenuItem MenuItem(string header, Action action)
+    private static MenuItem CreateMenuItem(string header, Action action)
     {
         var item = new MenuItem { Header = header };
         item.Click += (_, _) => action();
@@ -430,7 +429,7 @@ public sealed class AppServices : IDisposable
         RestoreMainWindow(mainWindow);
 
         // Elements are looked up lazily per step, so each step finds its control when it is shown.
-        FrameworkElement? Element(string name) => ((FrameworkElement)mainWindow).FindName(name) as FrameworkElement;
+        FrameworkElement? Element(string name) => mainWindow.FindName(name) as FrameworkElement;
 
         var steps = new List<Onboarding.CoachStep>
         {

@@ -157,7 +157,7 @@ public sealed class CaptureController
             new WpfClipboardWriter().WriteImage(png);
             // The toast reads current settings through the accessor, or defaults when UseSettings
             // was never called.
-            ToastRequested?.Invoke(ToastFactory.Copied("Картинка скопирована", _pipelineSettingsFallback()));
+            ToastRequested?.Invoke(ToastFactory.Copied("Картинка скопирована", CurrentSettingsOrDefault()));
         }
         catch (Exception ex)
         {
@@ -165,7 +165,7 @@ public sealed class CaptureController
         }
     }
 
-    private AppSettings _pipelineSettingsFallback() => _settingsAccessor?.Invoke() ?? new AppSettings();
+    private AppSettings CurrentSettingsOrDefault() => _settingsAccessor?.Invoke() ?? new AppSettings();
 
     /// <summary>Источник актуальных настроек; без него используются умолчания.</summary>
     public void UseSettings(Func<AppSettings> accessor) => _settingsAccessor = accessor;

@@ -5,7 +5,7 @@ using Doslovno.Core.Settings;
 
 namespace Doslovno.App.Services;
 
-/// <summary>Глобальные горячие клавиши Windows (RegisterHotKey) — регистрация по SRS §23.</summary>
+/// <summary>Глобальные горячие клавиши Windows (RegisterHotKey).</summary>
 public sealed class HotkeyManager : IDisposable
 {
     private const int WmHotkey = 0x0312;              // WM_HOTKEY

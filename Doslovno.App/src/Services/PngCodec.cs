@@ -7,7 +7,7 @@ using Doslovno.Ocr.Imaging;
 namespace Doslovno.App.Services;
 
 /// <summary>
-/// Кодирование кадра в PNG для буфера обмена (SRS §14.2). Привязку к WPF-кодировщику держим
+/// Кодирование кадра в PNG для буфера обмена. Привязку к WPF-кодировщику держим
 /// здесь, а не в <c>Doslovno.Ocr</c>.
 /// </summary>
 public static class PngCodec

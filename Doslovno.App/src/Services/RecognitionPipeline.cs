@@ -14,11 +14,11 @@ using Doslovno.Ocr.Engines;
 
 namespace Doslovno.App.Services;
 
-/// <summary>Итог одного цикла «захват → распознавание → буфер → история» (SRS §6).</summary>
+/// <summary>Итог одного цикла «захват → распознавание → буфер → история».</summary>
 /// <param name="Recognition">Сырой результат распознавания — для диагностики и превью.</param>
 /// <param name="ProcessedText">Текст после пост-обработки в выбранной стратегии.</param>
-/// <param name="Toast">Итоговое уведомление по SRS §16.</param>
-/// <param name="Region">Координаты области для предупреждений о мониторе (SRS §20.2).</param>
+/// <param name="Toast">Итоговое уведомление.</param>
+/// <param name="Region">Координаты области для предупреждений о мониторе.</param>
 public sealed record PipelineOutcome(
     RecognitionResult Recognition,
     string ProcessedText,
@@ -30,7 +30,7 @@ public sealed record PipelineOutcome(
 /// <summary>
 /// Основной конвейер: кадр экрана → предобработка → локальное OCR → буфер по политике →
 /// история. Вынесен из code-behind, чтобы один и тот же путь обслуживал горячую клавишу,
-/// повтор области и однократное распознавание (SRS §22.1).
+/// повтор области и однократное распознавание.
 /// </summary>
 public sealed class RecognitionPipeline : IDisposable
 {
@@ -64,14 +64,14 @@ public sealed class RecognitionPipeline : IDisposable
         _engine = engine ?? RecognizerFactory.Create(trace: message => logger.Debug(message));
     }
 
-    /// <summary>Последняя область распознавания — для «Повторить последнюю область» (SRS §12.5).</summary>
+    /// <summary>Последняя область распознавания — для «Повторить последнюю область».</summary>
     public LastRegionStore LastRegion { get; } = new();
 
-    /// <summary>История распознаваний текущего запуска (SRS §18).</summary>
+    /// <summary>История распознаваний текущего запуска.</summary>
     public HistoryRegistry History => _history;
 
     /// <summary>
-    /// Прогревает распознаватель заранее (SRS §4): холодный запуск OCR занимает ощутимое время,
+    /// Прогревает распознаватель заранее: холодный запуск OCR занимает ощутимое время,
     /// и прогрев при старте убирает паузу после первого нажатия хоткея.
     /// </summary>
     public Task WarmUpAsync(CancellationToken cancellationToken = default)
@@ -154,27 +154,27 @@ public sealed class RecognitionPipeline : IDisposable
     }
 
     /// <summary>
-    /// Повторяет распознавание последней области (SRS §12.5, хоткей RepeatLastRegion).
+    /// Повторяет распознавание последней области (хоткей RepeatLastRegion).
     /// Возвращает <c>null</c>, если область не задана.
     /// </summary>
     public async Task<PipelineOutcome?> RepeatLastAsync(VirtualDesktop desktop, CancellationToken cancellationToken = default)
     {
-        var outcome = LastRegion.Resolve(desktop);
-        if (outcome.Status != RepeatStatus.Ready)
+        var repeat = LastRegion.Resolve(desktop);
+        if (repeat.Status != RepeatStatus.Ready)
         {
-            _logger.Info($"Повтор области: {outcome}");
+            _logger.Info($"Повтор области: {repeat}");
             return null;
         }
 
         // If the saved rectangle matches no current monitor, the primary monitor is used for the
         // metadata.
-        var monitor = desktop.FindByRect(outcome.Rect) ?? desktop.Primary;
-        return await RecognizeRegionAsync(outcome.Rect, monitor, cancellationToken).ConfigureAwait(false);
+        var monitor = desktop.FindByRect(repeat.Rect) ?? desktop.Primary;
+        return await RecognizeRegionAsync(repeat.Rect, monitor, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
     /// Повторная запись в буфер после ошибки записи — кнопка «Перезаписать буфер»
-    /// у уведомления об ошибке (SRS §16). Запрос собирается так же, как в
+    /// у уведомления об ошибке. Запрос собирается так же, как в
     /// <see cref="RecognizeRegionAsync"/>, с тем же изображением.
     /// </summary>
     public ClipboardWriteOutcome RetryClipboard(PipelineOutcome outcome)

@@ -6,9 +6,9 @@ using Doslovno.Core.Settings;
 namespace Doslovno.App.ViewModels;
 
 /// <summary>
-/// Одна строка списка функций окна «Горячие клавиши» (п. 4.2): описание, текущее
+/// Одна строка списка функций окна «Горячие клавиши»: описание, текущее
 /// сочетание, признак конфликта — вместо брошенного исключения — и сброс к
-/// назначенному по умолчанию сочетанию (п. 7.2).
+/// назначенному по умолчанию сочетанию.
 /// </summary>
 public sealed partial class HotkeyRowViewModel : ObservableObject
 {
@@ -35,7 +35,7 @@ public sealed partial class HotkeyRowViewModel : ObservableObject
 
     /// <summary>
     /// Идентификатор AutomationProperties.AutomationId: общее пространство
-    /// «Settings» окна настроек, затем ключ действия (п. 7.4). Точное совпадение
+    /// «Settings» окна настроек, затем ключ действия. Точное совпадение
     /// значений — контракт с UIA-скриптом Doslovno-Test-Settings.ps1.
     /// </summary>
     public string FieldAutomationId => $"Settings.Hotkey.{Key}.Field";
@@ -44,7 +44,7 @@ public sealed partial class HotkeyRowViewModel : ObservableObject
 
     public string TitleAutomationId => $"Settings.Hotkey.{Key}.Title";
 
-    public string BannerAutomationId => $"Settings.Hotkey.{Key}.Conflict";
+    public string ConflictAutomationId => $"Settings.Hotkey.{Key}.Conflict";
 
     /// <summary>Текущее сочетание.</summary>
     public HotkeyBinding Binding
@@ -76,10 +76,10 @@ public sealed partial class HotkeyRowViewModel : ObservableObject
     [ObservableProperty]
     private bool _hasConflict;
 
-    /// <summary>Текст конфликт-баннера (п. 7.2) — показывается только с <see cref="HasConflict"/>.</summary>
+    /// <summary>Текст конфликт-баннера — показывается только с <see cref="HasConflict"/>.</summary>
     [ObservableProperty]
     private string _conflictMessage = string.Empty;
 
-    /// <summary>Вернуть назначенное по умолчанию сочетание этого действия (п. 7.2).</summary>
+    /// <summary>Вернуть назначенное по умолчанию сочетание этого действия.</summary>
     public void Reset() => Binding = _defaultBinding;
 }

@@ -93,10 +93,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
         OnPropertyChanged(nameof(HasNoRecentEntries));
         OnPropertyChanged(nameof(RecentEmptyText));
 
-        var last = lastRegion.Last;
         // An empty string means no region yet, and HasLastRegion turns false through the
         // notification declared on the field. For example, a 640 by 480 area reads "640 × 480".
-        LastRegionText = last is { } value ? $"{value.Rect.Width} × {value.Rect.Height}" : string.Empty;
+        LastRegionText = lastRegion.Last is { } value ? $"{value.Rect.Width} × {value.Rect.Height}" : string.Empty;
     }
 
     public string Title => "Дословно";

@@ -11,11 +11,11 @@ using Doslovno.Ocr.Barcodes;
 namespace Doslovno.App.ViewModels;
 
 /// <summary>
-/// Состояние окна результата — ровно под ту же раскладку, что и в мокапе:
-/// превью, обработанный текст, чипы с сущностями, штриход-код и кнопки копирования.
+/// Состояние окна результата:
+/// превью, обработанный текст, чипы с сущностями, штрихкод и кнопки копирования.
 /// </summary>
 /// <remarks>
-/// Как и <see cref="TrayViewModel"/>, вью-модель работает без WPF-объектов окна,
+/// Как и <see cref="HistoryWindowViewModel"/>, вью-модель работает без WPF-объектов окна,
 /// чтобы её можно было тестировать напрямую.
 /// </remarks>
 public sealed partial class ResultWindowViewModel : ObservableObject
@@ -39,7 +39,7 @@ public sealed partial class ResultWindowViewModel : ObservableObject
     private string _text = string.Empty;
 
     /// <summary>
-    /// Переключатель «Как на экране» / «Сплошной текст» (п. 5.11): переприменяет
+    /// Переключатель «Как на экране» / «Сплошной текст»: переприменяет
     /// конвейер пост‑обработки заново к уже получившемуся
     /// <see cref="RecognitionResult"/> — распознавание не перезапускается;
     /// распознанные правки текста теряются, как предупреждает мок окна.
@@ -152,10 +152,7 @@ public sealed partial class ResultWindowViewModel : ObservableObject
 
     [RelayCommand]
     private void CopySingleLine()
-    {
-        var request = ClipboardPayloadBuilder.BuildSingleLine(Text);
-        Put(request, "Скопировано без переносов");
-    }
+        => Put(ClipboardPayloadBuilder.BuildSingleLine(Text), "Скопировано без переносов");
 
     /// <summary>
     /// CanExecute is read from ColumnCount, which never changes after construction, so the command
@@ -191,7 +188,7 @@ public sealed partial class ResultWindowViewModel : ObservableObject
     private void CopyBarcode()
         => Put(new ClipboardWriteRequest(ClipboardPayloadKind.Text, BarcodeValue), "Код скопирован");
 
-    /// <summary>Сохранить обработанный текст в файл, выбранный пользователем — без проверки имени (п. 5.10а).</summary>
+    /// <summary>Сохранить обработанный текст в файл, выбранный пользователем — без проверки имени.</summary>
     [RelayCommand]
     private void Save()
     {

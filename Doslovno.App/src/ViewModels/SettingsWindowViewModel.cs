@@ -68,7 +68,7 @@ public sealed partial class SettingsWindowViewModel : ObservableObject
     [ObservableProperty] private bool _isThemeLight;
     [ObservableProperty] private bool _isThemeSystem;
 
-    /// <summary>Подпись под переключателем темы в стиле макетов.</summary>
+    /// <summary>Подпись под переключателем темы.</summary>
     public string ThemeHintText => "системная следует настройке приложений Windows";
 
     [ObservableProperty] private bool _recognizeRussian;
